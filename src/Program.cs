@@ -108,10 +108,10 @@ internal static class Program
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "BRAVIDOR");
         Directory.CreateDirectory(folder);
         var link = Path.Combine(folder, "Fabric Mod Manager.lnk");
-        const string script = "$s=(New-Object -ComObject WScript.Shell).CreateShortcut($args[0]);$s.TargetPath=$args[1];$s.WorkingDirectory=$args[2];$s.Save()";
-        // Paths reach the script as $args rather than being spliced into its text, so spaces or
-        // quotes cannot break it.
-        using var process = Process.Start(new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "-NoProfile", "-Command", script, link, Path.Combine(installDir, "FabricModManager.exe"), installDir } });
+        const string script = "$s=(New-Object -ComObject WScript.Shell).CreateShortcut($env:ShortcutLink);$s.TargetPath=$env:ShortcutTarget;$s.WorkingDirectory=$env:ShortcutFolder;$s.Save()";
+        // Paths reach the script as environment variables rather than being spliced into its text, so
+        // spaces or quotes cannot break it; arguments after -Command would be joined into that text.
+        using var process = Process.Start(new ProcessStartInfo("powershell.exe") { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "-NoProfile", "-Command", script }, Environment = { ["ShortcutLink"] = link, ["ShortcutTarget"] = Path.Combine(installDir, "FabricModManager.exe"), ["ShortcutFolder"] = installDir } });
         process?.WaitForExit(10000);
     }
 
@@ -133,8 +133,9 @@ internal static class Program
         var current = Environment.ProcessPath!;
         // The ping of two echoes delays about a second so this process can exit and release its
         // own file before del runs; rmdir then removes the whole install folder, including
-        // anything else in it.
-        Process.Start(new ProcessStartInfo("cmd.exe") { UseShellExecute = false, CreateNoWindow = true, ArgumentList = { "/d", "/c", "ping 127.0.0.1 -n 2 > nul & del /f /q \"" + current + "\" & rmdir /s /q \"" + installDir + "\"" } });
+        // anything else in it. The line goes to cmd.exe as it stands: an argument list would escape
+        // its quotes as \", which cmd.exe does not read as an escape.
+        Process.Start(new ProcessStartInfo("cmd.exe") { UseShellExecute = false, CreateNoWindow = true, Arguments = "/d /c ping 127.0.0.1 -n 2 > nul & del /f /q \"" + current + "\" & rmdir /s /q \"" + installDir + "\"" });
         return 0;
     }
 }
